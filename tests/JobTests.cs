@@ -215,7 +215,8 @@ namespace SeeThrough.Tests
                 Scene.Build();
                 Host.Run(0.5f);
             });
-            Assert.Single(log.Split('\n'), line => line.Contains("Camera effects: antialiasing on (Taa)"));
+            Assert.Contains("Camera effects: antialiasing on (Taa)", log);
+            Assert.Single(log.Split('\n'), line => line.Contains("Camera effects:"));
         }
     }
 }
