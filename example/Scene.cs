@@ -49,15 +49,19 @@ namespace Example
             scene.Wall.AddComponent<Piece>();
             scene.Wall.AddComponent<WearNTear>();
 
-            // Only the canopy reaches over the line; the trunk stands beside it.
-            scene.Tree = new GameObject("Beech") { layer = LayerMask.NameToLayer("static_solid") };
-            scene.Tree.transform.position = new Vector3(1f, 0f, -2f);
-            var trunk = scene.Tree.AddComponent<CapsuleCollider>();
+            // Only the canopy, a child of the tree, reaches over the line; the trunk stands beside it.
+            var tree = new GameObject("Beech") { layer = LayerMask.NameToLayer("static_solid") };
+            tree.transform.position = new Vector3(1f, 0f, -2f);
+            var trunk = tree.AddComponent<CapsuleCollider>();
             trunk.center = new Vector3(0f, 2f, 0f);
             trunk.radius = 0.3f;
             trunk.height = 4f;
+            tree.AddComponent<ZNetView>();
+            tree.AddComponent<TreeBase>();
+            scene.Tree = new GameObject("Beech leaves");
+            scene.Tree.transform.parent = tree.transform;
+            scene.Tree.transform.position = tree.transform.position;
             Draw(scene.Tree, new Bounds(new Vector3(0f, 1.5f, 0f), new Vector3(3f, 3f, 3f)), vegetation);
-            scene.Tree.AddComponent<TreeBase>();
 
             scene.Rock = Solid("rock", new Vector3(0f, 0f, 3f), new Vector3(2f, 2f, 2f), "static_solid", rock);
 
@@ -109,7 +113,7 @@ namespace Example
             string style = m.name.EndsWith("dither)") ? "Dither" : m.name.EndsWith("alpha)") ? "Transparent" : "none";
             float alpha = style == "Dither" ? block.GetFloat("_DitherAlpha") : m.color.a;
             bool hidden = r.forceRenderingOff || r.shadowCastingMode == ShadowCastingMode.ShadowsOnly;
-            return $"{r.gameObject.name,-10} style {style,-11} alpha {alpha:F2} hidden {hidden}";
+            return $"{r.gameObject.name,-12} style {style,-11} alpha {alpha:F2} hidden {hidden}";
         }
 
         public string Report()
