@@ -23,6 +23,14 @@ namespace SeeThrough.Tests
             r.sharedMaterials[0].name.Contains("SeeThrough") || r.forceRenderingOff
             || r.shadowCastingMode == UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly;
 
+        /// <summary>Swaps the object's box for a non-convex mesh collider of the same bounds.</summary>
+        public static GameObject AsMesh(GameObject go)
+        {
+            UnityEngine.Object.Destroy(go.GetComponent<BoxCollider>());
+            go.AddComponent<MeshCollider>().sharedMesh = new Mesh { bounds = go.GetComponent<MeshRenderer>().localBounds };
+            return go;
+        }
+
         /// <summary>What the plugin logged while the action ran.</summary>
         public static string Log(Action action)
         {

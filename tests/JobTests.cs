@@ -132,10 +132,8 @@ namespace SeeThrough.Tests
         {
             Scene scene = Scene.Build();
             scene.Wall.SetActive(false);
-            GameObject tent = Scene.Solid("tent", new Vector3(0f, 0f, -6f), new Vector3(4f, 4f, 4f), "piece",
-                                          Shader.Find("Custom/Piece"));
-            Object.Destroy(tent.GetComponent<BoxCollider>());
-            tent.AddComponent<MeshCollider>().sharedMesh = new Mesh { bounds = tent.GetComponent<MeshRenderer>().localBounds };
+            GameObject tent = AsMesh(Scene.Solid("tent", new Vector3(0f, 0f, -6f), new Vector3(4f, 4f, 4f), "piece",
+                                                 Shader.Find("Custom/Piece")));
             Host.Run(0.2f);
             Assert.Equal(ShadowCastingMode.ShadowsOnly, tent.GetComponent<MeshRenderer>().shadowCastingMode);
         }

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Example;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -58,19 +57,11 @@ namespace SeeThrough.Tests
             scene.Wall.SetActive(false);
             var shader = Shader.Find("Custom/Piece");
             // Beside the camera and just below it, 0.6 m away each.
-            var objects = new List<GameObject>
-            {
-                Scene.Solid("beam", new Vector3(1.1f, 1.5f, -5f), Vector3.one, "piece", shader),
-                Scene.Solid("floor", new Vector3(0f, 0.4f, -5f), new Vector3(1f, 1f, 1f), "piece", shader),
-            };
-            foreach (GameObject go in objects)
-            {
-                Object.Destroy(go.GetComponent<BoxCollider>());
-                go.AddComponent<MeshCollider>().sharedMesh = new Mesh { bounds = go.GetComponent<MeshRenderer>().localBounds };
-            }
+            GameObject beam = AsMesh(Scene.Solid("beam", new Vector3(1.1f, 1.5f, -5f), Vector3.one, "piece", shader));
+            GameObject floor = AsMesh(Scene.Solid("floor", new Vector3(0f, 0.4f, -5f), Vector3.one, "piece", shader));
             Host.Run(0.5f);
-            Assert.InRange(DitherAlpha(objects[0].GetComponent<MeshRenderer>()), 0.45f, 0.55f);
-            Assert.False(IsFaded(objects[1].GetComponent<MeshRenderer>()));
+            Assert.InRange(DitherAlpha(beam.GetComponent<MeshRenderer>()), 0.45f, 0.55f);
+            Assert.False(IsFaded(floor.GetComponent<MeshRenderer>()));
         }
 
         [Fact]
