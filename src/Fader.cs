@@ -530,7 +530,7 @@ namespace SeeThrough
                     if (alpha >= 0.999f || !r.enabled || !r.gameObject.activeInHierarchy || !r.isVisible
                         || r.shadowCastingMode == ShadowCastingMode.ShadowsOnly || r.forceRenderingOff
                         || (alpha >= HideBelowNear && StyleFor(r.sharedMaterials) == FadeMode.Hide)) continue;
-                    if (_faded.Count >= MaxFaded) return;
+                    if (_faded.Count >= MaxFaded) continue;
                     existing = Begin(root, r, root.Vegetation[i], alpha);
                     if (existing == null) continue;
                     _faded[id] = existing;
@@ -586,8 +586,8 @@ namespace SeeThrough
                 if (r.forceRenderingOff) continue;
 
                 if (!SegmentHitsBounds(a, b, r.bounds, radius, out float around, out float over)) continue;
-                // At the cap nothing new is started, but existing fades above still update.
-                if (_faded.Count >= MaxFaded) return;
+                // At the cap nothing new is started, but existing fades still update.
+                if (_faded.Count >= MaxFaded) continue;
 
                 var alpha = TargetAlpha(around, over, len);
                 existing = Begin(root, r, root.Vegetation[i], alpha);

@@ -61,6 +61,43 @@ namespace SeeThrough.Tests
             Assert.False(wall.HasPropertyBlock());
             Assert.Equal(ShadowCastingMode.On, wall.shadowCastingMode);
             Assert.False(wall.forceRenderingOff);
+
+            // With the fades at their cap, a renderer that cannot start does not stop a later
+            // renderer of its object from being held, on the line or beside the camera.
+            foreach (var (at, size) in new[] { (new Vector3(0f, 0f, -2.5f), new Vector3(4f, 3f, 0.2f)),
+                                               (new Vector3(0.9f, 1.8f, -5f), Vector3.one * 0.4f) })
+            {
+                scene = Scene.Build();
+                scene.Wall.SetActive(false);
+                Shader piece = Shader.Find("Custom/Piece");
+                var stacks = new GameObject[3];
+                for (int k = 0; k < stacks.Length; k++)
+                {
+                    stacks[k] = Scene.Solid("stack", new Vector3(0f, 0f, -3f), new Vector3(4f, 3f, 0.2f), "piece", piece);
+                    for (int j = 0; j < 47; j++)
+                    {
+                        var plank = new GameObject("plank");
+                        plank.transform.parent = stacks[k].transform;
+                        plank.transform.position = stacks[k].transform.position;
+                        Scene.Draw(plank, stacks[k].GetComponent<MeshRenderer>().localBounds, piece);
+                    }
+                    stacks[k].SetActive(false);
+                }
+                GameObject hut = Scene.Solid("hut", at, size, "piece", piece);
+                var beam = new GameObject("beam");
+                beam.transform.parent = hut.transform;
+                beam.transform.position = at;
+                MeshRenderer held = Scene.Draw(beam, hut.GetComponent<MeshRenderer>().localBounds, piece);
+                hut.GetComponent<MeshRenderer>().enabled = false;
+                Host.Run(1f);
+                Assert.True(IsFaded(held));
+
+                foreach (GameObject stack in stacks) stack.SetActive(true);
+                Host.Run(0.5f);
+                hut.GetComponent<MeshRenderer>().enabled = true;
+                Host.Run(1f);
+                Assert.True(IsFaded(held));
+            }
         }
 
         [Fact]
