@@ -29,11 +29,9 @@ namespace SeeThrough
                 Traverse antialiasing = profile.Field("antialiasing");
                 Traverse motionBlur = profile.Field("motionBlur");
                 Traverse ssao = traverse.Field("m_amplifyOcclusion");
-                object ssaoEnabled = ssao.GetValue();
                 // Anything that is not a Behaviour, including null, is reported as off.
-                var ssaoBehaviour = ssaoEnabled as Behaviour;
-                object dofEnabled = traverse.Field("m_dof").GetValue();
-                var dofBehaviour = dofEnabled as Behaviour;
+                var ssaoBehaviour = ssao.GetValue() as Behaviour;
+                var dofBehaviour = traverse.Field("m_dof").GetValue() as Behaviour;
                 // The Taa note appears only while this mod holds a swap, so the method printed
                 // then is FXAA.
                 Plugin.Log.LogInfo(
