@@ -585,11 +585,11 @@ namespace SeeThrough
                 if (r.shadowCastingMode == ShadowCastingMode.ShadowsOnly) continue;
                 if (r.forceRenderingOff) continue;
 
-                if (!SegmentHitsBounds(a, b, r.bounds, radius, out float around, out float over)) continue;
+                if (!SegmentHitsBounds(a, b, r.bounds, radius, out float enter, out float leave)) continue;
                 // At the cap nothing new is started, but existing fades still update.
                 if (_faded.Count >= MaxFaded) continue;
 
-                var alpha = TargetAlpha(around, over, len);
+                var alpha = TargetAlpha(enter, leave, len);
                 existing = Begin(root, r, root.Vegetation[i], alpha);
                 if (existing != null)
                 {
@@ -891,7 +891,7 @@ namespace SeeThrough
                 {
                     // The Hide style has no alpha to animate. It ends as soon as neither request
                     // holds it hidden.
-                    if (!lineWants && (!nearWants || f.NearTarget >= 0.5f))
+                    if (!lineWants && (!nearWants || f.NearTarget >= HideBelowNear))
                     {
                         End(f);
                         _remove.Add(kvp.Key);
